@@ -339,7 +339,7 @@ namespace ProjectTD.QaLauncher
             }
             // The download is capped at the manifest size that the signed index gives.
             byte[] json = await WithAccessRetry(() => WithConnectionRetry(
-                (fresh) => Api.GetBytes("v1/builds/" + entry.Build + ".json", entry.ManifestSize, ct, forceNew: fresh),
+                (fresh) => Api.GetBytes("v1/builds/" + entry.Build + ".json", entry.ManifestSize, ct, freshConnection: fresh),
                 "Manifest", progress, Log, ct), progress, ct).ConfigureAwait(false);
             // Length and hash must both match the index entry, which binds the manifest to the
             // signed index. Any difference refuses the install.
@@ -527,12 +527,12 @@ namespace ProjectTD.QaLauncher
                 try
                 {
                     Progress();
-                    // onRetract subtracts bytes the transfer discards, so the progress shown does
+                    // onDiscarded subtracts bytes the transfer discards, so the progress shown does
                     // not run ahead of the file.
-                    await api.DownloadResumable("v1/launcher/" + sha256 + ".exe", part, expectedTotal: size,
+                    await api.DownloadResumable("v1/launcher/" + sha256 + ".exe", part, expectedLength: size,
                         onBytes: (bytes) => { done += bytes; Progress(); },
-                        ct: ct, forceNew: attempt > 0,
-                        onRetract: (bytes) => done -= bytes).ConfigureAwait(false);
+                        ct: ct, freshConnection: attempt > 0,
+                        onDiscarded: (bytes) => done -= bytes).ConfigureAwait(false);
                     // The whole file is hashed after the transfer. On a mismatch the part file is
                     // deleted, so the next try starts from zero under the same retry rules as a
                     // dropped connection.
