@@ -54,7 +54,7 @@ namespace ProjectTD.QaLauncher.Tests
             Assert.Equal(0, run.Exit);
             Assert.StartsWith("level 2", Level(root, "demo-2.0"));
             Assert.True(File.Exists(Path.Combine(root, "demo-2.0", "Game.exe")));
-            Assert.Contains("\"Verified\":true", File.ReadAllText(Path.Combine(root, "launcher.json")).Replace(" ", ""));
+            Assert.True(LauncherState.Load(root).Verified);
         }
 
         [Fact]
