@@ -27,7 +27,7 @@ namespace ProjectTD.QaLauncher.Tests
             Directory.CreateDirectory(Work);
             string v1 = GameFolder("v1", 1), v2 = GameFolder("v2", 2), full = GameFolder("full", 3);
             Server = new StubServer(Path.Combine(Work, "stub"), LauncherExe,
-                "Demo:2.0:" + v2, "Demo:1.0:" + v1, "Full:5.0:" + full);
+                new[] { "Demo:2.0:" + v2, "Demo:1.0:" + v1, "Full:5.0:" + full });
         }
 
         /// <summary>A game folder: the stand-in game, a shared file, and a file of its own.</summary>
@@ -46,12 +46,16 @@ namespace ProjectTD.QaLauncher.Tests
 
         public string Root() => Path.Combine(Work, "home-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
-        public static (int Exit, string Output) Run(params string[] args)
+        public static (int Exit, string Output) Run(params string[] args) => RunExe(LauncherExe, null, args);
+
+        /// <summary>Runs the given launcher exe; a home replaces HOME and clears DISPLAY.</summary>
+        public static (int Exit, string Output) RunExe(string exe, string home, params string[] args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + LauncherExe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
+            if (home != null) { psi.EnvironmentVariables["HOME"] = home; psi.EnvironmentVariables["DISPLAY"] = ""; }
             using (var p = Process.Start(psi))
             {
                 var error = p.StandardError.ReadToEndAsync();
@@ -90,7 +94,7 @@ namespace ProjectTD.QaLauncher.Tests
         public readonly string Data, Url;
         readonly Process process;
 
-        public StubServer(string data, string launcher, params string[] builds)
+        public StubServer(string data, string launcher, string[] builds, params string[] options)
         {
             Data = data;
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -99,7 +103,7 @@ namespace ProjectTD.QaLauncher.Tests
             listener.Stop();
             Url = "http://127.0.0.1:" + port;
             string args = "--port " + port + " --data \"" + data + "\" --launcher \"" + launcher + "\""
-                + string.Concat(builds.Select(b => " --build \"" + b + "\""));
+                + string.Concat(builds.Select(b => " --build \"" + b + "\"")) + " " + string.Join(" ", options);
             process = Process.Start(new ProcessStartInfo("mono", "\"" + Exe + "\" " + args)
             {
                 UseShellExecute = false, RedirectStandardOutput = true
