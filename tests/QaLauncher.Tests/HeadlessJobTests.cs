@@ -85,9 +85,7 @@ namespace ProjectTD.QaLauncher.Tests
             string root = stub.Root();
             var run = stub.Headless(root, stub.Server.Issue("launch", 30));
             Assert.Equal(0, run.Exit);
-            string log = Path.Combine(root, "demo-2.0", "started.log");
-            for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
-            Assert.True(File.Exists(log));
+            StubFixture.AssertGameStarted(root, "demo-2.0");
         }
 
         [Fact]

@@ -44,6 +44,14 @@ namespace ProjectTD.QaLauncher.Tests
             return dir;
         }
 
+        /// <summary>Waits up to 10 s for the stand-in game of that build to record that it started.</summary>
+        public static void AssertGameStarted(string root, string build)
+        {
+            string log = Path.Combine(root, build, "started.log");
+            for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
+            Xunit.Assert.True(File.Exists(log));
+        }
+
         public string Root() => Path.Combine(Work, "home-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
         public static (int Exit, string Output) Run(params string[] args) => RunExe(LauncherExe, null, args);

@@ -3,9 +3,7 @@
  * can play it. Needs an X display (./test runs under xvfb-run).
  */
 using System;
-using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -48,9 +46,7 @@ namespace ProjectTD.QaLauncher.Tests
             if (failure != null) throw new Exception("The window's flow failed.", failure);
             Assert.True(played);
             Assert.Equal("demo-2.0", LauncherState.Load(root).InstalledBuild);
-            string log = Path.Combine(root, "demo-2.0", "started.log");
-            for (int i = 0; i < 40 && !File.Exists(log); i++) Thread.Sleep(250);
-            Assert.True(File.Exists(log));
+            StubFixture.AssertGameStarted(root, "demo-2.0");
         }
     }
 }
