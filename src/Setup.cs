@@ -16,6 +16,8 @@ namespace ProjectTD.QaLauncher
         const string DisplayName = "Probably Doomed! TD (QA)";
         const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ProjectTD.QaLauncher";
         const string ExeName = "QaLauncher.exe";
+        /// <summary>What the launcher runs with beside its exe (under Mono its dllmap and the kernel32 stand-in).</summary>
+        static readonly string[] CompanionFiles = { ExeName + ".config", "libkernel32.so" };
         /// <summary>MAX_PATH less the terminating null.</summary>
         const int MaxPath = 259;
 
@@ -33,7 +35,14 @@ namespace ProjectTD.QaLauncher
             Directory.CreateDirectory(home);
             string installed = Path.Combine(Path.GetFullPath(home), ExeName);
             if (!string.Equals(OwnPath, installed, StringComparison.OrdinalIgnoreCase))
+            {
                 File.Copy(OwnPath, installed, true);
+                foreach (string name in CompanionFiles)
+                {
+                    string own = Path.Combine(Path.GetDirectoryName(OwnPath), name);
+                    if (File.Exists(own)) File.Copy(own, Path.Combine(Path.GetDirectoryName(installed), name), true);
+                }
+            }
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
                 key.SetValue("DisplayName", DisplayName);
@@ -82,7 +91,8 @@ namespace ProjectTD.QaLauncher
                     Directory.Delete(state.GameRoot);
             }
             foreach (string name in new[] { "launcher.json", "launcher.json.tmp", "launcher.log", "launcher.log.1",
-                                            "installed-manifest.json", "installed-manifest.json.tmp", "launcher.old.exe" })
+                                            "installed-manifest.json", "installed-manifest.json.tmp", "launcher.old.exe" }
+                                    .Concat(removeSelf ? CompanionFiles : new string[0]))
             {
                 string path = Path.Combine(home, name);
                 if (File.Exists(path)) File.Delete(path);

@@ -137,8 +137,16 @@ namespace ProjectTD.QaLauncher.Tests
             Assert.True(Directory.Exists(key));
             WaitForExit(installed);
 
+            // The copy runs with what it was installed with: its install queues and sends a report.
+            string reports = Path.Combine(stub.Server.Data, "reports", "demo-2.0");
+            int sent = Directory.Exists(reports) ? Directory.GetFiles(reports, "*.zip", SearchOption.AllDirectories).Length : 0;
+            var run = StubFixture.RunExe(installed, home, "--headless", "--server", stub.Server.Url,
+                "--code", stub.Server.Issue("self-installed", 30), "--no-launch");
+            Assert.Contains("RESULT Ready", run.Output);
+            Assert.Equal(sent + 1, Directory.GetFiles(reports, "*.zip", SearchOption.AllDirectories).Length);
+
             Assert.Equal(0, StubFixture.RunExe(installed, home, "--uninstall", "--yes", "--headless").Exit);
-            Assert.False(File.Exists(installed));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(installed)));
             Assert.False(Directory.Exists(key));
         }
 
