@@ -205,7 +205,9 @@ namespace ProjectTD.QaLauncher
 
         private static int Uninstall(Options options, string home)
         {
-            // --yes skips the question. Answering No exits with 0 and changes nothing.
+            // --yes skips the question. Answering No exits with 0 and changes nothing. A headless
+            // run cannot ask, so without --yes it is refused with 64 and changes nothing.
+            if (!options.Yes && options.Headless) return Fail(true, "--uninstall with --headless needs --yes.", 64);
             if (!options.Yes && MessageBox.Show(
                     "Remove Probably Doomed! TD (QA) and its downloaded builds from this PC?\n\n" +
                     "Your saved commanders and settings stay.",

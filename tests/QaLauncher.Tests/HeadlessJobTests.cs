@@ -157,7 +157,11 @@ namespace ProjectTD.QaLauncher.Tests
         {
             string root = stub.Root();
             stub.Headless(root, stub.Server.Issue("uninstall", 30), "--no-launch");
-            var run = StubFixture.Run("--uninstall", "--yes", "--headless", "--root", root);
+            // Without --yes a headless run cannot ask: refused, nothing removed.
+            var run = StubFixture.RunExe(StubFixture.LauncherExe, root, "--uninstall", "--headless", "--root", root);
+            Assert.Equal(64, run.Exit);
+            Assert.True(File.Exists(Path.Combine(root, "launcher.json")));
+            run = StubFixture.Run("--uninstall", "--yes", "--headless", "--root", root);
             Assert.Equal(0, run.Exit);
             Assert.False(Directory.Exists(Path.Combine(root, "demo-2.0")));
             Assert.False(File.Exists(Path.Combine(root, "launcher.json")));
