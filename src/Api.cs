@@ -14,22 +14,14 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Compression;
 using System.Text.RegularExpressions;
-using System.Diagnostics.Tracing;
-using System.Windows.Forms;
 using System.Threading.Tasks;
-using System.Collections;
 using System.Linq;
-using System.Security.Principal;
 
 namespace ProjectTD.QaLauncher {
     // The single place that talks to the Worker.

@@ -3,7 +3,6 @@
  * entry binds a build to the size and hash of its manifest, so a manifest fetched later can be
  * checked against the signature.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
