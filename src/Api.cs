@@ -161,7 +161,7 @@ namespace ProjectTD.QaLauncher {
             // When there is no inner WebException, status stays null and the method returns true,
             // so such a failure is classed as offline rather than drop.
             WebException web = e.InnerException as WebException;
-            WebExceptionStatus? status = web == null ? null : (WebExceptionStatus?)web.Status;
+            WebExceptionStatus? status = web?.Status;
             return status == null || status == WebExceptionStatus.NameResolutionFailure
                 || status == WebExceptionStatus.ConnectFailure
                 || status == WebExceptionStatus.ProxyNameResolutionFailure;

@@ -67,7 +67,7 @@ namespace ProjectTD.QaLauncher
             }
             // The corner size given is Height/5, so a 40-pixel button gets 8.
             using (GraphicsPath path = MainForm.Rounded(rect, Height / 5f))
-            using (var fill = new LinearGradientBrush(System.Drawing.Rectangle.Round(rect), top, bottom, LinearGradientMode.Vertical))
+            using (var fill = new LinearGradientBrush(Rectangle.Round(rect), top, bottom, LinearGradientMode.Vertical))
             using (var edge = new Pen(Color.FromArgb(Enabled ? 120 : 40, 60, 40, 10), 1.5f))
             {
                 g.FillPath(fill, path);

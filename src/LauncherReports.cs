@@ -14,6 +14,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -178,7 +179,7 @@ namespace ProjectTD.QaLauncher
         /// Field order and widths follow the Win32 MEMORYSTATUSEX structure, so the sequential
         /// layout must stay as written for GlobalMemoryStatusEx to fill it correctly.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         struct MemoryStatus
         {
             public uint Length;
@@ -192,7 +193,7 @@ namespace ProjectTD.QaLauncher
             public ulong AvailExtendedVirtual;
         }
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 
         /// <summary>
@@ -204,7 +205,7 @@ namespace ProjectTD.QaLauncher
         {
             MemoryStatus status = new MemoryStatus
             {
-                Length = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(MemoryStatus))
+                Length = (uint)Marshal.SizeOf(typeof(MemoryStatus))
             };
             return GlobalMemoryStatusEx(ref status) ? (long)status.TotalPhys : 0;
         }

@@ -82,26 +82,20 @@ namespace ProjectTD.QaLauncher
                 state.InstalledFolder = QaFormat.Text(map, "installedFolder");
                 // Only a stored JSON true counts; a missing key or a non-boolean value reads as
                 // false.
-                state.Verified = map.ContainsKey("verified") && map["verified"] is bool
-                    && (bool)map["verified"];
+                state.Verified = map.ContainsKey("verified") && map["verified"] is bool verified && verified;
                 state.InstallAttempt = QaFormat.Text(map, "installAttempt");
                 state.InstallAttemptBuild = QaFormat.Text(map, "installAttemptBuild");
                 object owned;
                 if (map.TryGetValue("ownedFolders", out owned)
-                    && owned is System.Collections.ArrayList)
-                    state.OwnedFolders = ((System.Collections.ArrayList)owned)
-                        .OfType<string>().Where(QaFormat.IsSafeSegment)
+                    && owned is ArrayList folders)
+                    state.OwnedFolders = folders.OfType<string>().Where(QaFormat.IsSafeSegment)
                         .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 object raw;
                 if (map.TryGetValue("stamps", out raw)
-                    && raw is Dictionary<string, object>)
-                    foreach (KeyValuePair<string, object> pair
-                        in (Dictionary<string, object>)raw)
-                        if (pair.Value is System.Collections.ArrayList
-                            && ((System.Collections.ArrayList)pair.Value).Count == 2)
-                            state.Stamps[pair.Key] = new long[] {
-                                QaFormat.Long(((System.Collections.ArrayList)pair.Value)[0]),
-                                QaFormat.Long(((System.Collections.ArrayList)pair.Value)[1]) };
+                    && raw is Dictionary<string, object> stamps)
+                    foreach (KeyValuePair<string, object> pair in stamps)
+                        if (pair.Value is ArrayList stamp && stamp.Count == 2)
+                            state.Stamps[pair.Key] = new long[] { QaFormat.Long(stamp[0]), QaFormat.Long(stamp[1]) };
                 // An unsafe folder name is discarded, which makes InstalledPath null.
                 if (state.InstalledFolder != null
                     && !QaFormat.IsSafeSegment(state.InstalledFolder)) state.InstalledFolder = null;
@@ -111,11 +105,11 @@ namespace ProjectTD.QaLauncher
                 state.SelectedEdition = QaEdition.IsKnown(edition) ? edition : "Demo";
                 object installedEntry;
                 if (map.TryGetValue("installedEntry", out installedEntry)
-                    && installedEntry is Dictionary<string, object>)
+                    && installedEntry is Dictionary<string, object> entry)
                 {
                     // Other exceptions from FromMap fall through to the outer catch and reset the
                     // whole state.
-                    try { state.InstalledEntry = BuildEntry.FromMap((Dictionary<string, object>)installedEntry); }
+                    try { state.InstalledEntry = BuildEntry.FromMap(entry); }
                     catch (InvalidDataException) { /* an old or foreign entry: simply relearned on the next check */ }
                 }
             }

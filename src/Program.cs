@@ -7,8 +7,11 @@
  * returns a matching exit code.
  */
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -100,7 +103,7 @@ namespace ProjectTD.QaLauncher
             // A restart always gets --wait, so the new process waits up to 15 seconds for the
             // mutex this one still holds. Only headless, no-launch, root and server carry over.
             // Root is quoted because it may contain spaces.
-            var a = new System.Collections.Generic.List<string> { "--wait" };
+            var a = new List<string> { "--wait" };
             if (Headless) a.Add("--headless");
             if (NoLaunch) a.Add("--no-launch");
             if (Root != null) { a.Add("--root"); a.Add("\"" + Root + "\""); }
@@ -166,14 +169,14 @@ namespace ProjectTD.QaLauncher
                 try
                 {
                     string installed = Setup.Install(home);
-                    var psi = new System.Diagnostics.ProcessStartInfo(installed, options.ToArguments(false))
+                    var psi = new ProcessStartInfo(installed, options.ToArguments(false))
                     {
                         UseShellExecute = false,
                         WorkingDirectory = home
                     };
                     // This process then returns 0, which frees the mutex for the copy that is
                     // waiting on it.
-                    System.Diagnostics.Process.Start(psi);
+                    Process.Start(psi);
                     return 0;
                 }
                 catch (Exception e)
@@ -256,8 +259,7 @@ namespace ProjectTD.QaLauncher
                     // is used.
                     BuildEntry target = options.Build == null
                         ? session.SelectedCurrent
-                        : System.Linq.Enumerable.FirstOrDefault(
-                            session.Index.BuildsForEdition(session.State.SelectedEdition),
+                        : session.Index.BuildsForEdition(session.State.SelectedEdition).FirstOrDefault(
                             b => b.Build == options.Build || b.Version == options.Build);
                     if (target != null && (options.InstallDir != null || options.MoveTo != null))
                     {

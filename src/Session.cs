@@ -15,6 +15,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -344,7 +345,7 @@ namespace ProjectTD.QaLauncher
             // signed index. Any difference refuses the install.
             if (json.Length != entry.ManifestSize || QaFormat.Sha256Of(json) != entry.ManifestSha256)
                 throw new InvalidDataException("The build's file list does not match the signed version index.");
-            plan.ManifestJson = System.Text.Encoding.UTF8.GetString(json);
+            plan.ManifestJson = Encoding.UTF8.GetString(json);
             plan.Manifest = Manifest.Parse(plan.ManifestJson);
             // A manifest with the right hash that names another build is refused as well.
             if (plan.Manifest.Build != entry.Build)
@@ -501,9 +502,9 @@ namespace ProjectTD.QaLauncher
         /// Uses no cancellation token, so a send goes on after the tester cancels. Failures are
         /// only logged.
         /// </summary>
-        async System.Threading.Tasks.Task DrainReportsInBackground()
+        async Task DrainReportsInBackground()
         {
-            try { await SendQueuedReports(System.Threading.CancellationToken.None).ConfigureAwait(false); }
+            try { await SendQueuedReports(CancellationToken.None).ConfigureAwait(false); }
             catch (Exception e) { Log.Write("Reports not sent: " + e.Message); }
         }
 
@@ -609,7 +610,7 @@ namespace ProjectTD.QaLauncher
             // still exists under the old root, since only the installed folder is moved.
             installer.CleanUp();
             string folder = State.InstalledFolder;
-            string other = System.Linq.Enumerable.FirstOrDefault(State.OwnedFolders,
+            string other = State.OwnedFolders.FirstOrDefault(
                 (f) => !f.Equals(folder, StringComparison.OrdinalIgnoreCase) && Directory.Exists(Path.Combine(oldRoot, f)));
             if (other != null)
                 throw new IOException(Path.Combine(oldRoot, other) + " is still in use; close programs using it and try again.");
