@@ -103,7 +103,7 @@ namespace ProjectTD.QaLauncher
                         ? Math.Round(stats.DownloadedBytes / seconds / (1024.0 * 1024.0), 2)
                         : 0.0 },
                     { "peakMBps", Math.Round(stats.PeakBytesPerSecond / (1024.0 * 1024.0), 2) },
-                    { "intervalSeconds", 10 },
+                    { "intervalSeconds", InstallStats.TimelineSeconds },
                     { "timelineMBps", stats.Timeline.ToList() }
                 } },
                 { "connections", stats.Connections },

@@ -266,10 +266,9 @@ namespace ProjectTD.QaLauncher
                         // The plan is fetched only to get the manifest's total size, which the
                         // chosen folder is checked against.
                         var plan = session.Plan(target, CancellationToken.None).GetAwaiter().GetResult();
-                        long need = plan.Manifest.TotalSize;
                         // When both are given, --move-to wins over --install-dir.
                         string chosen = options.MoveTo ?? options.InstallDir;
-                        string root = Setup.RootForChosenFolder(chosen, plan.Manifest, need, out string why);
+                        string root = Setup.RootForChosenFolder(chosen, plan.Manifest, plan.Manifest.TotalSize, out string why);
                         if (root == null)
                         {
                             Console.WriteLine("RESULT Failed: " + why);

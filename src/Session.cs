@@ -241,8 +241,7 @@ namespace ProjectTD.QaLauncher
                 try { return await call(attempt > 0).ConfigureAwait(false); }
                 catch (TransientException e) when (attempt < 2)
                 {
-                    double wait = 10;
-                    TimeSpan delay = TimeSpan.FromSeconds(Math.Min(wait, e.RetryAfter?.TotalSeconds ?? attempt + 1));
+                    TimeSpan delay = TimeSpan.FromSeconds(Math.Min(10, e.RetryAfter?.TotalSeconds ?? attempt + 1));
                     log?.Write(what + ": " + e.Message + " Asking again on a fresh connection in "
                                + delay.TotalSeconds.ToString("0") + " s.");
                     progress?.Invoke(new InstallProgress
